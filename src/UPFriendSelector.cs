@@ -1,0 +1,284 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Boo.Lang.Runtime;
+using UnityEngine;
+
+[System.Serializable]
+public class UPFriendSelector : MonoBehaviour
+{
+    public int windowId;
+    public string windowTitle;
+    public int minWidth;
+    public int minHeight;
+    public UPGraph graph;
+    public int maxSelection;
+    public string nextButtonTitle;
+    public string cancelButtonTitle;
+    public int friendButtonWidth;
+    public int friendButtonHeight;
+    public int titleYOffset;
+
+    public UPFriendSelector()
+    {
+        windowTitle = "Friends";
+        minWidth = 200;
+        minHeight = 200;
+        maxSelection = 5;
+        nextButtonTitle = "Select";
+        cancelButtonTitle = "Cancel";
+        friendButtonWidth = 110;
+        friendButtonHeight = 140;
+        titleYOffset = 15;
+        windowDimensions = new Rect(10, 10, checked(Screen.width - 20), checked(Screen.height - 90));
+        fullWindowWidth = checked(Screen.width - 20);
+        fullWindowHeight = checked(Screen.height - 50);
+    }
+
+    public virtual void Start()
+    {
+        if (graph == null)
+            graph = (UPGraph)GetComponent(typeof(UPGraph));
+
+        initialised = false;
+        enabled = false;
+        friendButtonStyle = GUI.skin.FindStyle("FriendButton");
+
+        if (RuntimeServices.EqualityOperator(friendButtonStyle, null))
+            friendButtonStyle = GUI.skin.button;
+    }
+
+    public virtual void OnGUI()
+    {
+        windowDimensions = GUI.Window(windowId, windowDimensions, FriendWindow, windowTitle);
+
+        if (GUI.Button(new Rect(windowDimensions.xMax - 100, windowDimensions.yMax + 20, 100, 30), nextButtonTitle))
+        {
+            BroadcastSelection();
+            CloseWindow();
+        }
+
+        if (GUI.Button(new Rect(windowDimensions.xMin, windowDimensions.yMax + 20, 60, 25), cancelButtonTitle))
+            CloseWindow();
+    }
+
+    private void FriendWindow(int wid)
+    {
+        if (scrolling)
+            scrollPosition = GUI.BeginScrollView(new Rect(5, 5, windowDimensions.width - 10, windowDimensions.height - 10), scrollPosition, new Rect(0, 0, fullWindowWidth, fullWindowHeight));
+        else
+            scrollPosition = new Vector2(0, 0);
+
+        if (initialised)
+        {
+            if (friends.length == 0)
+                GUI.Label(new Rect(30, 30, 100, 50), "No friends...");
+            else
+            {
+                int num = 0;
+
+                for (int i = 0; i < friendY; i = checked(i + 1))
+                {
+                    float top = scrollPosition.y;
+                    float bottom = scrollPosition.y + windowDimensions.height;
+                    int top1 = checked(titleYOffset + i * friendButtonHeight);
+                    int bottom1 = checked(titleYOffset + (i + 1) * friendButtonHeight);
+
+                    if (!(top1 >= bottom || bottom1 <= top))
+                    {
+                        for (int j = 0; j < friendX; j = checked(j + 1))
+                        {
+                            if (num < friends.length)
+                            {
+                                Hashtable fr = friends[num] as Hashtable;
+                                object frid = RuntimeServices.InvokeBinaryOperator("op_Addition", string.Empty, fr["id"]);
+                                object frname = RuntimeServices.InvokeBinaryOperator("op_Addition", string.Empty, fr["name"]);
+
+                                RenderFriendButton(j, i, (string)RuntimeServices.Coerce(frid, typeof(string)), (string)RuntimeServices.Coerce(frname, typeof(string)), this, graph);
+
+                                num = checked(num + 1);
+                            }
+                        }
+                    }
+                    else
+                        num = checked(num + friendX);
+                }
+            }
+        }
+        else
+            GUI.Label(new Rect(30, 30, 100, 50), "Loading...");
+
+        if (scrolling)
+            GUI.EndScrollView();
+    }
+
+    private void RenderFriendButton(int x, int y, string id, string name, UPFriendSelector sel, UPGraph graph)
+    {
+        if (RuntimeServices.EqualityOperator(textures, null))
+            textures = new Hashtable();
+
+        if (!textures.ContainsKey(id))
+            textures[id] = graph.LoadTexture("https://graph.facebook.com/" + id + "/picture");
+
+        bool current = toggles.ContainsKey(id);
+
+        bool selected = GUI.Toggle(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + (y + 1) * friendButtonHeight - 40), checked(friendButtonWidth - 10), 20), current, name);
+
+        if (GUI.Button(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + y * friendButtonHeight), checked(friendButtonWidth - 10), checked(friendButtonHeight - 40)), UnityScript.Lang.UnityRuntimeServices.GetProperty(textures[id], "texture") as Texture))
+            selected = !selected;
+
+        if (selected != current)
+            if (current)
+            {
+                toggles.Remove(id);
+                this.selected = checked(this.selected - 1);
+            }
+            else if (this.selected < maxSelection)
+            {
+                toggles[id] = true;
+                this.selected = checked(this.selected + 1);
+            }
+    }
+
+    public virtual void ListFriends(Component component, string method)
+    {
+        StartCoroutine_Auto(ListFriends(component, method, false, string.Empty));
+    }
+
+    public virtual void ListFriends(Component component, string method, bool appUsers)
+    {
+        StartCoroutine_Auto(ListFriends(component, method, appUsers, string.Empty));
+    }
+
+    public virtual IEnumerator ListFriends(Component component, string method, bool appUsers, string idList)
+    {
+        callbackComponent = component;
+        callbackMethod = method;
+        scrollPosition = new Vector2(0, 0);
+        toggles = new Hashtable();
+        selected = 0;
+
+        if (!Application.isEditor)
+        {
+            friendCall = graph.GetFriends(appUsers, idList);
+            yield return friendCall.complete;
+            friends = (UnityScript.Lang.Array)RuntimeServices.Coerce(friendCall.response["data"], typeof(UnityScript.Lang.Array));
+
+            if (friends.length == 0)
+            {
+                initialised = true;
+                yield break;
+            }
+        }
+        else
+        {
+            friends = new UnityScript.Lang.Array();
+
+            for (int i = 0; i < 10; i = checked(i + 1))
+                friends.Add(new Boo.Lang.Hash {
+                    {
+                        "id", string.Empty + i
+                    },
+                    {
+                        "name", "bob" + i
+                    }
+                });
+        }
+
+        Hashtable friendHash = new Hashtable();
+        UnityScript.Lang.Array friendNames = new UnityScript.Lang.Array();
+        int fi = 0;
+
+        for (fi = 0; fi < friends.length; fi = checked(fi + 1))
+        {
+            object friendName = RuntimeServices.GetSlice(friends[fi], string.Empty, new object[] { "name" });
+
+            if (!friendHash.ContainsKey(friendName))
+                friendHash[friendName] = new Queue();
+
+            ((Queue)friendHash[friendName]).Enqueue(fi);
+            friendNames.Add(friendName);
+        }
+
+        friendNames.Sort();
+        UnityScript.Lang.Array sortedFriends = new UnityScript.Lang.Array();
+
+        for (fi = 0; fi < friendNames.length; fi = checked(fi + 1))
+        {
+            int index = (int)((Queue)friendHash[friendNames[fi]]).Dequeue();
+            sortedFriends.Add(friends[index]);
+        }
+
+        friends = sortedFriends;
+
+        int maxWidth = checked(Screen.width - 20);
+        int maxHeight = checked(Screen.height - 100);
+        friendX = Mathf.FloorToInt(Mathf.Sqrt(friends.length));
+
+        if (checked(friendX * friendButtonWidth) > maxWidth)
+            friendX = Mathf.FloorToInt(maxWidth / friendButtonWidth);
+
+        friendY = Mathf.CeilToInt(friends.length * 1.0f / friendX);
+        int nw = maxWidth;
+        int nh = maxHeight;
+        int nt = 10;
+        int nl = 10;
+
+        if (checked(friendX * friendButtonWidth + 30) < maxWidth)
+        {
+            nw = checked(friendX * friendButtonWidth + 30);
+            nl = checked(Screen.width - nw) / 2;
+        }
+
+        if (checked(friendY * friendButtonHeight) < maxHeight)
+        {
+            nh = checked(friendY * friendButtonHeight + 10);
+            nt = checked(Screen.height - nh - 80) / 2;
+        }
+
+        if (nw < minWidth)
+            nw = minWidth;
+
+        if (nh < minHeight)
+            nh = minHeight;
+
+        windowDimensions = new Rect(nl, nt, nw, nh);
+        fullWindowWidth = checked(friendX * friendButtonWidth);
+        fullWindowHeight = checked(titleYOffset + friendY * friendButtonHeight);
+
+        if (windowDimensions.width < fullWindowWidth || !(windowDimensions.height >= fullWindowHeight))
+            scrolling = true;
+
+        initialised = true;
+    }
+
+    public virtual void BroadcastSelection()
+    {
+        UnityScript.Lang.Array ids = new UnityScript.Lang.Array();
+        foreach (DictionaryEntry toggle in toggles) ids.Add(toggle.Key as string);
+        callbackComponent.SendMessage(callbackMethod, ids);
+    }
+
+    public virtual void CloseWindow()
+    {
+        initialised = false;
+        enabled = false;
+    }
+
+    private int selected;
+    private Hashtable textures;
+    private Hashtable toggles;
+    private Rect windowDimensions;
+    private Vector2 scrollPosition;
+    private int fullWindowWidth;
+    private int fullWindowHeight;
+    private bool initialised;
+    private bool scrolling;
+    private UPGraphCall friendCall;
+    private UnityScript.Lang.Array friends;
+    private int friendX;
+    private int friendY;
+    private GUIStyle friendButtonStyle;
+    private Component callbackComponent;
+    private string callbackMethod;
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Boo.Lang.Runtime;
+using UnityEngine;
+
+[System.Serializable]
+public class UPGraphCall : object
+{
+    public Hashtable response;
+    private WWW web;
+    public object complete;
+    public bool completed;
+
+    public UPGraphCall(string cmd, string hash, string phash, Hashtable fields, bool post)
+    {
+        WWWForm wf = new WWWForm();
+        wf.AddField("command", cmd);
+        wf.AddField("hash", hash);
+
+        if (post)
+            wf.AddField("upfb_method", "post");
+
+        if (!RuntimeServices.EqualityOperator(fields, null))
+        {
+            foreach (DictionaryEntry field in fields)
+            {
+                UnityScript.Lang.UnityRuntimeServices.Invoke(wf, "AddField", new object[] { RuntimeServices.InvokeBinaryOperator("op_Addition", "up_", field.Key), field.Value }, typeof(MonoBehaviour));
+            }
+        }
+
+        web = new WWW("callback.php", wf);
+    }
+
+    public virtual IEnumerator Complete()
+    {
+        yield return web;
+        completed = true;
+        response = JSON.ParseJSON(web.text);
+    }
+}
