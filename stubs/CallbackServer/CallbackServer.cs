@@ -15,12 +15,12 @@ using System.Web;
 
 public class CallbackServer
 {
-    public record User(string Id, string Username, string Name, bool Plays, string[] Friends);
+    record User(string Id, string Username, string Name, bool Plays, string[] Friends);
 
     record UsersFile(string Me, User[] Users);
 
-    public static Dictionary<string, User> users;
-    public static string me;
+    static Dictionary<string, User> users;
+    static string me;
     static string salt;
     static string picture;
     public static readonly Dictionary<string, string> gameData = new Dictionary<string, string>();
