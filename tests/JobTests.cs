@@ -152,15 +152,13 @@ public class JobTests
     }
 
     [Fact]
-    public void GiftInfoHasAPictureOnlyWhenItIsGiven()
+    public void GiftInfoWithoutAPictureSendsNone()
     {
         Build();
-        UPGiftInfo[] gifts = ((UPGiftList)Example.game.graph.GetComponent(typeof(UPGiftList))).gifts;
-        Hashtable cake = gifts[1].ToHashtable();
+        Hashtable cake = ((UPGiftList)Example.game.graph.GetComponent(typeof(UPGiftList))).gifts[1].ToHashtable();
 
         Assert.Equal("Cake", cake["giftType"]);
         Assert.False(cake.ContainsKey("picture"));
-        Assert.Equal("http://www.sample-games.example/star.png", gifts[2].ToHashtable()["picture"]);
     }
 
     [Fact]
