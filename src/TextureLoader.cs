@@ -15,6 +15,7 @@ public class TextureLoader : object
     {
         texture = new Texture2D(1, 1);
         texture.SetPixel(0, 0, Color.clear);
+        texture.Apply();
 
         while (texturesLoading > MAX_TEXTURES_LOADING)
             yield return new WaitForSeconds(0.5f);

@@ -30,26 +30,28 @@ public class UPFriendSelector : MonoBehaviour
         friendButtonWidth = 110;
         friendButtonHeight = 140;
         titleYOffset = 15;
-        windowDimensions = new Rect(10, 10, checked(Screen.width - 20), checked(Screen.height - 90));
-        fullWindowWidth = checked(Screen.width - 20);
-        fullWindowHeight = checked(Screen.height - 50);
     }
 
     public virtual void Start()
     {
+        windowDimensions = new Rect(10, 10, checked(Screen.width - 20), checked(Screen.height - 90));
+        fullWindowWidth = checked(Screen.width - 20);
+        fullWindowHeight = checked(Screen.height - 50);
+
         if (graph == null)
             graph = (UPGraph)GetComponent(typeof(UPGraph));
 
         initialised = false;
         enabled = false;
-        friendButtonStyle = GUI.skin.FindStyle("FriendButton");
-
-        if (RuntimeServices.EqualityOperator(friendButtonStyle, null))
-            friendButtonStyle = GUI.skin.button;
     }
 
     public virtual void OnGUI()
     {
+        friendButtonStyle = GUI.skin.FindStyle("FriendButton");
+
+        if (RuntimeServices.EqualityOperator(friendButtonStyle, null))
+            friendButtonStyle = GUI.skin.button;
+
         windowDimensions = GUI.Window(windowId, windowDimensions, FriendWindow, windowTitle);
 
         if (GUI.Button(new Rect(windowDimensions.xMax - 100, windowDimensions.yMax + 20, 100, 30), nextButtonTitle))

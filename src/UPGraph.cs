@@ -197,10 +197,10 @@ public class UPGraph : MonoBehaviour
 
             for (int i = 0; i < parts.Length; i = checked(i + 1))
             {
-                string[] pair = parts[i].Split(new[] { "="[0] });
+                string[] pair = parts[i].Split(new[] { "="[0] }, 2);
 
                 if (pair.Length > 1)
-                    urlParams[pair[0]] = pair[1];
+                    urlParams[pair[0]] = Uri.UnescapeDataString(pair[1]);
             }
         }
     }

@@ -357,6 +357,10 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color)
         {
         }
+
+        public void Apply()
+        {
+        }
     }
 
     public class GUIStyle
