@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Boo.Lang.Runtime;
 using UnityEngine;
 
 [System.Serializable]
@@ -49,7 +48,7 @@ public class UPFriendSelector : MonoBehaviour
     {
         friendButtonStyle = GUI.skin.FindStyle("FriendButton");
 
-        if (RuntimeServices.EqualityOperator(friendButtonStyle, null))
+        if (friendButtonStyle == null)
             friendButtonStyle = GUI.skin.button;
 
         windowDimensions = GUI.Window(windowId, windowDimensions, FriendWindow, windowTitle);
@@ -93,10 +92,10 @@ public class UPFriendSelector : MonoBehaviour
                             if (num < friends.length)
                             {
                                 Hashtable fr = friends[num] as Hashtable;
-                                object frid = RuntimeServices.InvokeBinaryOperator("op_Addition", string.Empty, fr["id"]);
-                                object frname = RuntimeServices.InvokeBinaryOperator("op_Addition", string.Empty, fr["name"]);
+                                string frid = string.Empty + fr["id"];
+                                string frname = string.Empty + fr["name"];
 
-                                RenderFriendButton(j, i, (string)RuntimeServices.Coerce(frid, typeof(string)), (string)RuntimeServices.Coerce(frname, typeof(string)), this, graph);
+                                RenderFriendButton(j, i, frid, frname, this, graph);
 
                                 num = checked(num + 1);
                             }
@@ -116,7 +115,7 @@ public class UPFriendSelector : MonoBehaviour
 
     private void RenderFriendButton(int x, int y, string id, string name, UPFriendSelector sel, UPGraph graph)
     {
-        if (RuntimeServices.EqualityOperator(textures, null))
+        if (textures == null)
             textures = new Hashtable();
 
         if (!textures.ContainsKey(id))
@@ -126,7 +125,7 @@ public class UPFriendSelector : MonoBehaviour
 
         bool selected = GUI.Toggle(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + (y + 1) * friendButtonHeight - 40), checked(friendButtonWidth - 10), 20), current, name);
 
-        if (GUI.Button(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + y * friendButtonHeight), checked(friendButtonWidth - 10), checked(friendButtonHeight - 40)), UnityScript.Lang.UnityRuntimeServices.GetProperty(textures[id], "texture") as Texture))
+        if (GUI.Button(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + y * friendButtonHeight), checked(friendButtonWidth - 10), checked(friendButtonHeight - 40)), ((TextureLoader)textures[id]).texture))
             selected = !selected;
 
         if (selected != current)
@@ -164,7 +163,7 @@ public class UPFriendSelector : MonoBehaviour
         {
             friendCall = graph.GetFriends(appUsers, idList);
             yield return friendCall.complete;
-            friends = (UnityScript.Lang.Array)RuntimeServices.Coerce(friendCall.response["data"], typeof(UnityScript.Lang.Array));
+            friends = (UnityScript.Lang.Array)friendCall.response["data"];
 
             if (friends.length == 0)
             {
@@ -193,7 +192,7 @@ public class UPFriendSelector : MonoBehaviour
 
         for (fi = 0; fi < friends.length; fi = checked(fi + 1))
         {
-            object friendName = RuntimeServices.GetSlice(friends[fi], string.Empty, new object[] { "name" });
+            object friendName = ((Hashtable)friends[fi])["name"];
 
             if (!friendHash.ContainsKey(friendName))
                 friendHash[friendName] = new Queue();

@@ -179,7 +179,7 @@ public class UPGraph : MonoBehaviour
 
     public virtual string GetURLParameter(object key)
     {
-        if (RuntimeServices.EqualityOperator(urlParams, null))
+        if (urlParams == null)
             DecodeURLParameters();
 
         return urlParams[key] as string;

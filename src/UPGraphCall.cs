@@ -21,11 +21,11 @@ public class UPGraphCall : object
         if (post)
             wf.AddField("upfb_method", "post");
 
-        if (!RuntimeServices.EqualityOperator(fields, null))
+        if (fields != null)
         {
             foreach (DictionaryEntry field in fields)
             {
-                UnityScript.Lang.UnityRuntimeServices.Invoke(wf, "AddField", new object[] { RuntimeServices.InvokeBinaryOperator("op_Addition", "up_", field.Key), field.Value }, typeof(MonoBehaviour));
+                wf.AddField("up_" + field.Key, (string)RuntimeServices.Coerce(field.Value, typeof(string)));
             }
         }
 
