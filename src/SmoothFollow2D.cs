@@ -23,15 +23,13 @@ public class SmoothFollow2D : MonoBehaviour
     }
     
     public virtual void Update() {
-        float tmp_x = Mathf.SmoothDamp(thisTransform.position.x, target.position.x, ref velocity.x, smoothTime);
         Vector3 position = thisTransform.position;
-        position.x = tmp_x;
+        position.x = Mathf.SmoothDamp(position.x, target.position.x, ref velocity.x, smoothTime);
         // Z is left untouched.
         thisTransform.position = position;
 
-        float tmp_y = Mathf.SmoothDamp(thisTransform.position.y, target.position.y, ref velocity.y, smoothTime);
         position = thisTransform.position;
-        position.y = tmp_y;
+        position.y = Mathf.SmoothDamp(position.y, target.position.y, ref velocity.y, smoothTime);
         thisTransform.position = position;        
     }
 

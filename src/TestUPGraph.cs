@@ -85,7 +85,7 @@ public class TestUPGraph : MonoBehaviour
 				
 				if (giftOb != null) {
 				
-					GameObject newOb = (GameObject)Instantiate(((Component)giftOb).gameObject);
+					GameObject newOb = (GameObject)Instantiate(giftOb.gameObject);
 					// DontRequireReceiver lets a gift object without a GiftReceived handler be
 					// spawned without an error.
 					newOb.SendMessage("GiftReceived", gift.response, SendMessageOptions.DontRequireReceiver);
@@ -110,11 +110,11 @@ public class TestUPGraph : MonoBehaviour
 								
 				GUI.Label(new Rect(10, 60, 50, 30), "Status: ");
 				
-				inpCommentString = GUI.TextField(new Rect(70,60,90,30), inpCommentString) as string;
+				inpCommentString = GUI.TextField(new Rect(70,60,90,30), inpCommentString);
 								
 				if (GUI.Button(new Rect(170,60,150,30), "Post to wall")) {
 				
-					posting = (UPGraphCall)graph.PostToWall(new Boo.Lang.Hash{
+					posting = graph.PostToWall(new Boo.Lang.Hash{
 																		{"link", wallPostLink},
 																		{"name", wallPostTitle},
 																		{"caption", wallPostCaption},

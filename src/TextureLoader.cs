@@ -5,7 +5,7 @@ using Boo.Lang.Runtime;
 using UnityEngine;
 
 [System.Serializable]
-public class TextureLoader : object
+public class TextureLoader
 {
     public Texture2D texture;
     public bool loaded;
@@ -20,12 +20,12 @@ public class TextureLoader : object
         while (texturesLoading > MAX_TEXTURES_LOADING)
             yield return new WaitForSeconds(0.5f);
 
-        texturesLoading = checked(texturesLoading + 1);
+        texturesLoading++;
         WWW www = new WWW((string)RuntimeServices.Coerce(url, typeof(string)));
         yield return www;
         texture = www.texture;
         loaded = true;
-        texturesLoading = checked(texturesLoading - 1);
+        texturesLoading--;
     }
 
     private static int texturesLoading;

@@ -33,9 +33,9 @@ public class UPFriendSelector : MonoBehaviour
 
     public virtual void Start()
     {
-        windowDimensions = new Rect(10, 10, checked(Screen.width - 20), checked(Screen.height - 90));
-        fullWindowWidth = checked(Screen.width - 20);
-        fullWindowHeight = checked(Screen.height - 50);
+        windowDimensions = new Rect(10, 10, Screen.width - 20, Screen.height - 90);
+        fullWindowWidth = Screen.width - 20;
+        fullWindowHeight = Screen.height - 50;
 
         if (graph == null)
             graph = (UPGraph)GetComponent(typeof(UPGraph));
@@ -78,16 +78,16 @@ public class UPFriendSelector : MonoBehaviour
             {
                 int num = 0;
 
-                for (int i = 0; i < friendY; i = checked(i + 1))
+                for (int i = 0; i < friendY; i++)
                 {
                     float top = scrollPosition.y;
                     float bottom = scrollPosition.y + windowDimensions.height;
-                    int top1 = checked(titleYOffset + i * friendButtonHeight);
-                    int bottom1 = checked(titleYOffset + (i + 1) * friendButtonHeight);
+                    int top1 = titleYOffset + i * friendButtonHeight;
+                    int bottom1 = titleYOffset + (i + 1) * friendButtonHeight;
 
                     if (!(top1 >= bottom || bottom1 <= top))
                     {
-                        for (int j = 0; j < friendX; j = checked(j + 1))
+                        for (int j = 0; j < friendX; j++)
                         {
                             if (num < friends.length)
                             {
@@ -97,12 +97,12 @@ public class UPFriendSelector : MonoBehaviour
 
                                 RenderFriendButton(j, i, frid, frname, this, graph);
 
-                                num = checked(num + 1);
+                                num++;
                             }
                         }
                     }
                     else
-                        num = checked(num + friendX);
+                        num += friendX;
                 }
             }
         }
@@ -123,21 +123,21 @@ public class UPFriendSelector : MonoBehaviour
 
         bool current = toggles.ContainsKey(id);
 
-        bool selected = GUI.Toggle(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + (y + 1) * friendButtonHeight - 40), checked(friendButtonWidth - 10), 20), current, name);
+        bool selected = GUI.Toggle(new Rect(x * friendButtonWidth + 5, titleYOffset + (y + 1) * friendButtonHeight - 40, friendButtonWidth - 10, 20), current, name);
 
-        if (GUI.Button(new Rect(checked(x * friendButtonWidth + 5), checked(titleYOffset + y * friendButtonHeight), checked(friendButtonWidth - 10), checked(friendButtonHeight - 40)), ((TextureLoader)textures[id]).texture))
+        if (GUI.Button(new Rect(x * friendButtonWidth + 5, titleYOffset + y * friendButtonHeight, friendButtonWidth - 10, friendButtonHeight - 40), ((TextureLoader)textures[id]).texture))
             selected = !selected;
 
         if (selected != current)
             if (current)
             {
                 toggles.Remove(id);
-                this.selected = checked(this.selected - 1);
+                this.selected--;
             }
             else if (this.selected < maxSelection)
             {
                 toggles[id] = true;
-                this.selected = checked(this.selected + 1);
+                this.selected++;
             }
     }
 
@@ -175,7 +175,7 @@ public class UPFriendSelector : MonoBehaviour
         {
             friends = new UnityScript.Lang.Array();
 
-            for (int i = 0; i < 10; i = checked(i + 1))
+            for (int i = 0; i < 10; i++)
                 friends.Add(new Boo.Lang.Hash {
                     {
                         "id", string.Empty + i
@@ -190,7 +190,7 @@ public class UPFriendSelector : MonoBehaviour
         UnityScript.Lang.Array friendNames = new UnityScript.Lang.Array();
         int fi = 0;
 
-        for (fi = 0; fi < friends.length; fi = checked(fi + 1))
+        for (fi = 0; fi < friends.length; fi++)
         {
             object friendName = ((Hashtable)friends[fi])["name"];
 
@@ -204,7 +204,7 @@ public class UPFriendSelector : MonoBehaviour
         friendNames.Sort();
         UnityScript.Lang.Array sortedFriends = new UnityScript.Lang.Array();
 
-        for (fi = 0; fi < friendNames.length; fi = checked(fi + 1))
+        for (fi = 0; fi < friendNames.length; fi++)
         {
             int index = (int)((Queue)friendHash[friendNames[fi]]).Dequeue();
             sortedFriends.Add(friends[index]);
@@ -212,11 +212,11 @@ public class UPFriendSelector : MonoBehaviour
 
         friends = sortedFriends;
 
-        int maxWidth = checked(Screen.width - 20);
-        int maxHeight = checked(Screen.height - 100);
+        int maxWidth = Screen.width - 20;
+        int maxHeight = Screen.height - 100;
         friendX = Mathf.FloorToInt(Mathf.Sqrt(friends.length));
 
-        if (checked(friendX * friendButtonWidth) > maxWidth)
+        if (friendX * friendButtonWidth > maxWidth)
             friendX = Mathf.FloorToInt(maxWidth / friendButtonWidth);
 
         friendY = Mathf.CeilToInt(friends.length * 1.0f / friendX);
@@ -225,16 +225,16 @@ public class UPFriendSelector : MonoBehaviour
         int nt = 10;
         int nl = 10;
 
-        if (checked(friendX * friendButtonWidth + 30) < maxWidth)
+        if (friendX * friendButtonWidth + 30 < maxWidth)
         {
-            nw = checked(friendX * friendButtonWidth + 30);
-            nl = checked(Screen.width - nw) / 2;
+            nw = friendX * friendButtonWidth + 30;
+            nl = (Screen.width - nw) / 2;
         }
 
-        if (checked(friendY * friendButtonHeight) < maxHeight)
+        if (friendY * friendButtonHeight < maxHeight)
         {
-            nh = checked(friendY * friendButtonHeight + 10);
-            nt = checked(Screen.height - nh - 80) / 2;
+            nh = friendY * friendButtonHeight + 10;
+            nt = (Screen.height - nh - 80) / 2;
         }
 
         if (nw < minWidth)
@@ -244,10 +244,10 @@ public class UPFriendSelector : MonoBehaviour
             nh = minHeight;
 
         windowDimensions = new Rect(nl, nt, nw, nh);
-        fullWindowWidth = checked(friendX * friendButtonWidth);
-        fullWindowHeight = checked(titleYOffset + friendY * friendButtonHeight);
+        fullWindowWidth = friendX * friendButtonWidth;
+        fullWindowHeight = titleYOffset + friendY * friendButtonHeight;
 
-        if (windowDimensions.width < fullWindowWidth || !(windowDimensions.height >= fullWindowHeight))
+        if (windowDimensions.width < fullWindowWidth || windowDimensions.height < fullWindowHeight)
             scrolling = true;
 
         initialised = true;

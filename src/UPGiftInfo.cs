@@ -18,7 +18,7 @@ public class UPGiftInfo : MonoBehaviour
 
     public virtual Hashtable ToHashtable()
     {
-        Hashtable result = (Hashtable)(new Boo.Lang.Hash {
+        Hashtable result = new Boo.Lang.Hash {
             {
                 "name", title
             },
@@ -28,7 +28,7 @@ public class UPGiftInfo : MonoBehaviour
             {
                 "caption", caption
             }
-        });
+        };
 
         if (picture != string.Empty)
             result["picture"] = picture;

@@ -8,7 +8,7 @@ public class UPGiftList : MonoBehaviour
 
     public virtual UPGiftInfo FindGift(string name)
     {
-        for (int g = 0; g < gifts.Length; g = checked(g + 1))
+        for (int g = 0; g < gifts.Length; g++)
             if (gifts[g] != null && gifts[g].name == name)
                 return gifts[g];
 

@@ -86,7 +86,7 @@ public class UPGraph : MonoBehaviour
     {
         string ids = string.Empty;
 
-        for (int id = 0; id < idList.length; id = checked(id + 1))
+        for (int id = 0; id < idList.length; id++)
         {
             if (id > 0)
                 ids = ids + ",";
@@ -109,7 +109,7 @@ public class UPGraph : MonoBehaviour
     {
         string ids = string.Empty;
 
-        for (int id = 0; id < idList.length; id = checked(id + 1))
+        for (int id = 0; id < idList.length; id++)
         {
             if (id > 0)
                 ids = ids + ",";
@@ -140,9 +140,9 @@ public class UPGraph : MonoBehaviour
         UTF8Encoding encoding = new UTF8Encoding();
         byte[] hash = md5.ComputeHash(encoding.GetBytes(ophash));
         string ths = string.Empty;
-        char prefix = "0"[0];
+        char prefix = '0';
 
-        for (int i = 0; i < hash.Length; i = checked(i + 1))
+        for (int i = 0; i < hash.Length; i++)
         {
             string s = System.Convert.ToString(hash[i], 16);
             s = s.PadLeft(2, prefix);
@@ -189,15 +189,15 @@ public class UPGraph : MonoBehaviour
     {
         string src = Application.srcValue;
         urlParams = new Hashtable();
-        string[] parts = src.Split(new[] { "?"[0] });
+        string[] parts = src.Split(new[] { '?' });
 
         if (parts.Length > 1)
         {
-            parts = parts[1].Split(new[] { "&"[0] });
+            parts = parts[1].Split(new[] { '&' });
 
-            for (int i = 0; i < parts.Length; i = checked(i + 1))
+            for (int i = 0; i < parts.Length; i++)
             {
-                string[] pair = parts[i].Split(new[] { "="[0] }, 2);
+                string[] pair = parts[i].Split(new[] { '=' }, 2);
 
                 if (pair.Length > 1)
                     urlParams[pair[0]] = Uri.UnescapeDataString(pair[1]);

@@ -5,7 +5,7 @@ using Boo.Lang.Runtime;
 using UnityEngine;
 
 [System.Serializable]
-public class UPGraphCall : object
+public class UPGraphCall
 {
     public Hashtable response;
     private WWW web;
