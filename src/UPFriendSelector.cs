@@ -82,10 +82,10 @@ public class UPFriendSelector : MonoBehaviour
                 {
                     float top = scrollPosition.y;
                     float bottom = scrollPosition.y + windowDimensions.height;
-                    int top1 = titleYOffset + i * friendButtonHeight;
-                    int bottom1 = titleYOffset + (i + 1) * friendButtonHeight;
+                    int rowTop = titleYOffset + i * friendButtonHeight;
+                    int rowBottom = titleYOffset + (i + 1) * friendButtonHeight;
 
-                    if (!(top1 >= bottom || bottom1 <= top))
+                    if (!(rowTop >= bottom || rowBottom <= top))
                     {
                         for (int j = 0; j < friendX; j++)
                         {

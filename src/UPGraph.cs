@@ -86,12 +86,12 @@ public class UPGraph : MonoBehaviour
     {
         string ids = string.Empty;
 
-        for (int id = 0; id < idList.length; id++)
+        for (int i = 0; i < idList.length; i++)
         {
-            if (id > 0)
+            if (i > 0)
                 ids = ids + ",";
 
-            ids = ids + (idList[id] as string);
+            ids = ids + (idList[i] as string);
         }
 
         Hashtable update = gift.ToHashtable();
@@ -109,12 +109,12 @@ public class UPGraph : MonoBehaviour
     {
         string ids = string.Empty;
 
-        for (int id = 0; id < idList.length; id++)
+        for (int i = 0; i < idList.length; i++)
         {
-            if (id > 0)
+            if (i > 0)
                 ids = ids + ",";
 
-            ids = ids + (idList[id] as string);
+            ids = ids + (idList[i] as string);
         }
 
         update["idList"] = ids;
